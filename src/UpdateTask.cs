@@ -413,7 +413,7 @@ namespace GoSignUpdater
         /// </summary>
         private static string getPackageURL(InstalledProductInfo p)
         {
-            string urlBase = "https://downloads.example/download/msi/";
+            string urlBase = Environment.GetEnvironmentVariable("MSI_DOWNLOAD_URL") ?? "https://downloads.example/download/msi/";
             if (p.version == new Version("7.1.0"))
             {
                 if (p.productCode == "{B3CFF2D6-ADCC-40F6-BE70-74FCEF1EE55A}")
