@@ -15,7 +15,6 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
-#include <unistd.h>
 
 #define ERROR_SUCCESS 0
 #define ERROR_INVALID_PARAMETER 87
@@ -42,7 +41,6 @@ static void *uiWindow;
 
 /* The products file as it stood when the transaction began; NULL with no transaction. */
 static char *transactionCopy;
-static int transactionHadFile;
 
 static char *readProducts(void)
 {
@@ -221,7 +219,6 @@ uint32_t MsiBeginTransaction(const uint16_t *name, uint32_t attributes, void **t
 {
     free(transactionCopy);
     transactionCopy = readProducts();
-    transactionHadFile = transactionCopy != NULL;
     if (!transactionCopy)
         transactionCopy = strdup("");
     *transaction = (void *)1;
@@ -231,12 +228,8 @@ uint32_t MsiBeginTransaction(const uint16_t *name, uint32_t attributes, void **t
 
 uint32_t MsiEndTransaction(uint32_t state)
 {
-    if (transactionCopy && state == MSITRANSACTIONSTATE_ROLLBACK) {
-        if (transactionHadFile)
-            writeProducts(transactionCopy);
-        else if (getenv("MSI_PRODUCTS"))
-            unlink(getenv("MSI_PRODUCTS"));
-    }
+    if (transactionCopy && state == MSITRANSACTIONSTATE_ROLLBACK)
+        writeProducts(transactionCopy);
     free(transactionCopy);
     transactionCopy = NULL;
     return ERROR_SUCCESS;
