@@ -21,6 +21,7 @@ namespace GoSignUpdater.Tests
         readonly string dir = Path.Combine(Path.GetTempPath(), "updater-test-" + Guid.NewGuid().ToString("N"));
         readonly string productsFile;
         readonly string package;
+        readonly string source;
         readonly List<UpdateTaskStatus> statuses = new List<UpdateTaskStatus>();
 
         class Recorder : IProgress<UpdateTaskStatus>
@@ -32,6 +33,8 @@ namespace GoSignUpdater.Tests
         public UpdateTaskTests()
         {
             Directory.CreateDirectory(Path.Combine(dir, "downloads"));
+            source = Path.Combine(dir, "source") + "/";
+            Directory.CreateDirectory(source);
             productsFile = Path.Combine(dir, "products.txt");
             package = Path.Combine(dir, "cached.msi");
             File.WriteAllText(package, "msi");
@@ -110,8 +113,6 @@ namespace GoSignUpdater.Tests
         [Fact]
         public void MissingLocalPackageIsDownloadedIntoTheInstallSourceBeforeRemoval()
         {
-            string source = Path.Combine(dir, "source") + "/";
-            Directory.CreateDirectory(source);
             File.WriteAllText(Path.Combine(dir, "downloads", "Dike_7.1.0_B3CFF2D6.msi"), "seven");
             File.WriteAllText(Path.Combine(dir, "downloads", "Dike_3.2.1.msi"), "three");
             File.WriteAllLines(productsFile, new[] {
@@ -130,8 +131,6 @@ namespace GoSignUpdater.Tests
         [Fact]
         public void ShortVersionIsSkippedAndARefusedRemovalStopsTheRemovalsWhileTheSetupStillRuns()
         {
-            string source = Path.Combine(dir, "source") + "/";
-            Directory.CreateDirectory(source);
             File.WriteAllLines(productsFile, new[] {
                 Product("{55555555-5555-5555-5555-555555555555}", GoSignUpgradeCode, "5.0", package),
                 Product("{66666666-6666-6666-6666-666666666666}", GoSignUpgradeCode, "6.0.0", Path.Combine(dir, "gone.msi"), source, "c.msi"),
