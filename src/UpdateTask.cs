@@ -368,9 +368,9 @@ namespace GoSignUpdater
             string localPath = System.IO.Path.Combine(p.installSource, p.packageName);
             log("Trying to restore MSI into " + localPath);
 
-            if (!Directory.Exists(downloadedInstallersPath))
+            if (p.installSource != "" && !Directory.Exists(p.installSource))
             {
-                Directory.CreateDirectory(downloadedInstallersPath);
+                Directory.CreateDirectory(p.installSource);
             }
 
             try

@@ -113,16 +113,18 @@ namespace GoSignUpdater.Tests
         [Fact]
         public void MissingLocalPackageIsDownloadedIntoTheInstallSourceBeforeRemoval()
         {
+            // The second product's install source folder no longer exists: the restore makes it.
+            string goneSource = Path.Combine(dir, "gone-source") + "/";
             File.WriteAllText(Path.Combine(dir, "downloads", "Dike_7.1.0_B3CFF2D6.msi"), "seven");
             File.WriteAllText(Path.Combine(dir, "downloads", "Dike_3.2.1.msi"), "three");
             File.WriteAllLines(productsFile, new[] {
                 Product("{B3CFF2D6-ADCC-40F6-BE70-74FCEF1EE55A}", GoSignUpgradeCode, "7.1.0", Path.Combine(dir, "gone.msi"), source, "a.msi"),
-                Product("{44444444-4444-4444-4444-444444444444}", GoSignUpgradeCode, "3.2.1", Path.Combine(dir, "gone.msi"), source, "b.msi") });
+                Product("{44444444-4444-4444-4444-444444444444}", GoSignUpgradeCode, "3.2.1", Path.Combine(dir, "gone.msi"), goneSource, "b.msi") });
 
             string log = Execute();
 
             Assert.Equal("seven", File.ReadAllText(Path.Combine(source, "a.msi")));
-            Assert.Equal("three", File.ReadAllText(Path.Combine(source, "b.msi")));
+            Assert.Equal("three", File.ReadAllText(Path.Combine(goneSource, "b.msi")));
             Assert.Empty(InstalledCodes());
             Assert.Contains("Missing local package for", log);
             Assert.Contains("Commit result: 0", log);
