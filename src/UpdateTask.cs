@@ -22,6 +22,9 @@ namespace GoSignUpdater
 
         private IntPtr parent;
         private IProgress<UpdateTaskStatus> progress;
+        // The installer keeps the handler after MsiSetExternalUI returns, so the delegate is kept
+        // here, where the collector cannot take it while the installer may still call it.
+        private static readonly InstallUIHandler installUIHandler = MyInstallUIHandler;
 
         string dikeHome;
         string gosignHome;
@@ -232,7 +235,7 @@ namespace GoSignUpdater
                 // freed, so each call leaves one GCHandle allocated.
                 GCHandle h = GCHandle.Alloc(this);
                 InstallUIHandler prevExternalUIHandler = MsiSetExternalUI(
-                    MyInstallUIHandler,
+                    installUIHandler,
                     MSI.INSTALLLOGMODE.INSTALLLOGMODE_PROPERTYDUMP,
                     GCHandle.ToIntPtr(h));
                 
@@ -303,7 +306,7 @@ namespace GoSignUpdater
             MsiSetInternalUI(MSI.INSTALLUILEVEL.INSTALLUILEVEL_NONE | MSI.INSTALLUILEVEL.INSTALLUILEVEL_SOURCERESONLY | MSI.INSTALLUILEVEL.INSTALLUILEVEL_UACONLY, ref this.parent);
             GCHandle h = GCHandle.Alloc(this);
             InstallUIHandler prevExternalUIHandler = MsiSetExternalUI(
-                MyInstallUIHandler,
+                installUIHandler,
                 MSI.INSTALLLOGMODE.INSTALLLOGMODE_PROPERTYDUMP,
                 GCHandle.ToIntPtr(h));
 
