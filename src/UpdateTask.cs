@@ -231,8 +231,8 @@ namespace GoSignUpdater
                 // No UI except source resolution and UAC prompts. MsiSetInternalUI writes the
                 // previous window back into parent.
                 MsiSetInternalUI(MSI.INSTALLUILEVEL.INSTALLUILEVEL_NONE | MSI.INSTALLUILEVEL.INSTALLUILEVEL_SOURCERESONLY | MSI.INSTALLUILEVEL.INSTALLUILEVEL_UACONLY, ref this.parent);
-                // The handle keeps this task reachable from the native callback. It is never
-                // freed, so each call leaves one GCHandle allocated.
+                // The handle keeps this task reachable from the native callback. It is freed once
+                // the previous handler is back.
                 GCHandle h = GCHandle.Alloc(this);
                 InstallUIHandler prevExternalUIHandler = MsiSetExternalUI(
                     installUIHandler,
@@ -243,6 +243,7 @@ namespace GoSignUpdater
                 // Install level 1 with state ABSENT removes the whole product.
                 UInt32 result = MsiConfigureProduct(product.productCode, 1, MSI.INSTALLSTATE.INSTALLSTATE_ABSENT);
                 MsiSetExternalUI(prevExternalUIHandler, INSTALLLOGMODE.INSTALLLOGMODE_INFO, IntPtr.Zero);
+                h.Free();
 
                 if (result != 0)
                 {
@@ -314,6 +315,7 @@ namespace GoSignUpdater
             string commandLine = "LAUNCH_AFTER_INSTALL=1 ALLUSERS=2";
             result = MsiInstallProduct(tmpMsiPath, commandLine);
             MsiSetExternalUI(prevExternalUIHandler, INSTALLLOGMODE.INSTALLLOGMODE_INFO, IntPtr.Zero);
+            h.Free();
             return result;
         }
 
