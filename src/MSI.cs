@@ -422,7 +422,7 @@ namespace GoSignUpdater
         /// Adds a source location to the product's source list, so a later maintenance or removal
         /// can find the package.
         /// </summary>
-        [DllImport("msi.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         public static extern uint MsiSourceListAddSource(
             [MarshalAs(UnmanagedType.LPWStr), In] string szProduct,
             [MarshalAs(UnmanagedType.LPWStr), In] string szUsername,
