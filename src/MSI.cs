@@ -401,8 +401,9 @@ namespace GoSignUpdater
             StringBuilder sb = new StringBuilder(length + 1);
             int capacity = sb.Capacity;
 
-            if (MsiRecordGetString(hRecord, field, sb, ref capacity) != 0)
-                throw new Exception("MsiRecordGetString failed - " + Marshal.GetLastWin32Error());
+            int result = MsiRecordGetString(hRecord, field, sb, ref capacity);
+            if (result != 0)
+                throw new Exception("MsiRecordGetString failed - " + result);
 
             return sb.ToString();
         }
