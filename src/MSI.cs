@@ -170,13 +170,9 @@ namespace GoSignUpdater
             ref int len
         );
 
-        /// <summary>
-        /// Despite the parameter name, the first argument is a product code, not an upgrade code.
-        /// The UpdateTask code passes product.productCode here.
-        /// </summary>
         [DllImport("msi.dll", CallingConvention = CallingConvention.Winapi,
             EntryPoint = "MsiConfigureProduct", CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern UInt32 MsiConfigureProduct(string strUpgradeCode, Int32 installLvl, INSTALLSTATE installState);
+        public static extern UInt32 MsiConfigureProduct(string strProductCode, Int32 installLvl, INSTALLSTATE installState);
 
         //
         // Summary:
@@ -273,7 +269,7 @@ namespace GoSignUpdater
         [DllImport(@"msi.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Winapi,
             PreserveSig = true)]
         public static extern UInt32 MsiEndTransaction(
-            [MarshalAs(UnmanagedType.U4), In] TRANSACTION_STATE dwTransactionAttributes
+            [MarshalAs(UnmanagedType.U4), In] TRANSACTION_STATE dwTransactionState
         );
 
         //

@@ -56,13 +56,13 @@ namespace GoSignUpdater
             // Openining transaction. This mitigates the asyncronous opening/closing of other MSIs
             // (for instance opening the main setup as well as the uninstall features component).
             IntPtr hTransaction = IntPtr.Zero;
-            IntPtr changeOfOwemershipEvent = IntPtr.Zero;
+            IntPtr changeOfOwnershipEvent = IntPtr.Zero;
             MsiEnableLog(MSI.INSTALLLOGMODE.INSTALLLOGMODE_VERBOSE, 
                 this.logPath, MSI.INSTALLLOGATTRIBUTES.INSTALLLOGATTRIBUTES_APPEND);
 
             // The return code and the handles are not checked. The failure paths below end the
             // transaction with a rollback.
-            MsiBeginTransaction("value", 0, out hTransaction, out changeOfOwemershipEvent);
+            MsiBeginTransaction("value", 0, out hTransaction, out changeOfOwnershipEvent);
             int result;
             UInt32 commitResult;
             try
@@ -325,21 +325,21 @@ namespace GoSignUpdater
         /// </summary>
         private bool getInstalledProductInfo(string productCode, InstalledProductInfo p)
         {
-            var versionString = getProductInfoProperty(productCode, "VersionString").Split(new char[] { '.' });
-            if (versionString.Length >= 3)
+            var versionParts = getProductInfoProperty(productCode, "VersionString").Split(new char[] { '.' });
+            if (versionParts.Length >= 3)
             {
                 int parsed;
-                if (int.TryParse(versionString.ElementAt(0), out parsed))
+                if (int.TryParse(versionParts.ElementAt(0), out parsed))
                 {
                     p.versionMajor = parsed;
                 }
 
-                if (int.TryParse(versionString.ElementAt(1), out parsed))
+                if (int.TryParse(versionParts.ElementAt(1), out parsed))
                 {
                     p.versionMinor = parsed;
                 }
 
-                if (int.TryParse(versionString.ElementAt(2), out parsed))
+                if (int.TryParse(versionParts.ElementAt(2), out parsed))
                 {
                     p.versionPatch = parsed;
                 }
@@ -479,8 +479,8 @@ namespace GoSignUpdater
         static IntPtr MyInstallUIHandler(IntPtr context, INSTALLMESSAGE messageType, string message)
         {
             GCHandle h = GCHandle.FromIntPtr(context);
-            UpdateTask d = h.Target as UpdateTask;
-            if (d.userCanceled)
+            UpdateTask task = h.Target as UpdateTask;
+            if (task.userCanceled)
             {
                 return (IntPtr)DialogResult.Cancel;
             }
