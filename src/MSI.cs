@@ -234,7 +234,7 @@ namespace GoSignUpdater
         [DllImport("msi.dll", CharSet = CharSet.Auto, SetLastError = true,
             CallingConvention = CallingConvention.Winapi)]
         public static extern UInt32 MsiEnableLog(
-            [MarshalAsAttribute(UnmanagedType.U4), In] INSTALLLOGMODE dwLogMode,
+            [MarshalAs(UnmanagedType.U4), In] INSTALLLOGMODE dwLogMode,
             [In] string szLogFile,
             [MarshalAs(UnmanagedType.U4), In] INSTALLLOGATTRIBUTES dwLogAttributes
         );

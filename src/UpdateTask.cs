@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Collections.Generic;
-using System.Linq;
 
 using static GoSignUpdater.MSI;
 
@@ -53,7 +52,7 @@ namespace GoSignUpdater
         /// </summary>
         public void execute()
         {
-            // Openining transaction. This mitigates the asyncronous opening/closing of other MSIs
+            // Opening transaction. This mitigates the asynchronous opening/closing of other MSIs
             // (for instance opening the main setup as well as the uninstall features component).
             IntPtr hTransaction = IntPtr.Zero;
             IntPtr changeOfOwnershipEvent = IntPtr.Zero;
@@ -267,12 +266,11 @@ namespace GoSignUpdater
             string localPath = Path.Combine(this.downloadedInstallersPath, "GoSignDesktop-Setup.exe");
 
             File.WriteAllBytes(localPath, app_bytes);
-            UpdateTaskStatus status = new UpdateTaskStatus(string.Format("Aggiornamento GoSign Desktop in corso. Prego attendere qualche istante", 0), 0);
+            UpdateTaskStatus status = new UpdateTaskStatus("Aggiornamento GoSign Desktop in corso. Prego attendere qualche istante", 0);
             progress.Report(status);
 
             log("Executing fresh install");
 
-            ret = 0;
             try
             {
                 using (Process p = Process.Start(localPath))
@@ -295,7 +293,7 @@ namespace GoSignUpdater
         {
             MsiSetInternalUI(INSTALLUILEVEL.INSTALLUILEVEL_FULL, ref this.parent);
 
-            string commandLine = string.Format("LAUNCH_AFTER_INSTALL=1");
+            string commandLine = "LAUNCH_AFTER_INSTALL=1";
             result = MsiInstallProduct(tmpMsiPath, commandLine);
             return result;
         }
@@ -329,17 +327,17 @@ namespace GoSignUpdater
             if (versionParts.Length >= 3)
             {
                 int parsed;
-                if (int.TryParse(versionParts.ElementAt(0), out parsed))
+                if (int.TryParse(versionParts[0], out parsed))
                 {
                     p.versionMajor = parsed;
                 }
 
-                if (int.TryParse(versionParts.ElementAt(1), out parsed))
+                if (int.TryParse(versionParts[1], out parsed))
                 {
                     p.versionMinor = parsed;
                 }
 
-                if (int.TryParse(versionParts.ElementAt(2), out parsed))
+                if (int.TryParse(versionParts[2], out parsed))
                 {
                     p.versionPatch = parsed;
                 }
@@ -370,7 +368,7 @@ namespace GoSignUpdater
             string url = getPackageURL(p);
             // The file is saved under the product's original install source, not under
             // downloadedInstallersPath. That is where the installer looks for it.
-            string localPath = System.IO.Path.Combine(p.installSource, p.packageName);
+            string localPath = Path.Combine(p.installSource, p.packageName);
             log("Trying to restore MSI into " + localPath);
 
             if (p.installSource != "" && !Directory.Exists(p.installSource))
@@ -461,7 +459,7 @@ namespace GoSignUpdater
         /// </summary>
         private static string getProductInfoProperty(string productCode, string property)
         {
-            StringBuilder propbuf = new StringBuilder(256); ;
+            StringBuilder propbuf = new StringBuilder(256);
             int pcchBuf = 256;
 
             int result = MsiGetProductInfo(productCode, property, propbuf, ref pcchBuf);
@@ -527,10 +525,6 @@ namespace GoSignUpdater
                     // When several rows match, the last one wins.
                     while (MsiViewFetch(hView, out record) == 0)
                     {
-                        int capacity = 0;
-                        var sb = new StringBuilder(128);
-                        MsiRecordGetString(record, 1, sb, ref capacity);
-
                         value = GetString(record, 1, 128);
                         MsiCloseHandle(record);
                     }
